@@ -21,6 +21,8 @@ namespace WDActivation
         QueryBySerialNo,
         ActCodeBySerial,
         Deactivate,
-        UpdateInstallID
+        UpdateInstallID,
+        PurchaseActivationRetry,
+        RevalidateActivationRetry
     }
 }
