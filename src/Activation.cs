@@ -76,11 +76,11 @@ namespace WDActivation
                     }
 
                     _activationDataPath = Path.Combine(System.Environment.SystemDirectory, path);
-                }
 
-                if (!File.Exists(_activationDataPath))
-                {
-                    CheckActivationStatus();
+                    if (!File.Exists(_activationDataPath))
+                    {
+                        CheckActivationStatus();
+                    }
                 }
 
                 return _activationDataPath;

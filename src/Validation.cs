@@ -61,6 +61,12 @@ namespace WDActivation
             {
                 ActivationOperation.UpdateInstallID, "actcode={0}&oldinstallid={1}&installid={2}"
             },
+            {
+                ActivationOperation.PurchaseActivationRetry, "actcode={0}&email={1}&installid={2}&computername={3}"
+            },
+            {
+                ActivationOperation.RevalidateActivationRetry, "actcode={0}&email={1}&installid={2}&computername={3}"
+            },
         };
 
         protected static readonly string ActivationServerProtocol = "1.0";
@@ -536,6 +542,8 @@ namespace WDActivation
                 case ActivationOperation.PurchaseActivation:
                 case ActivationOperation.PurchaseActivation2:
                 case ActivationOperation.RevalidateActivation:
+                case ActivationOperation.PurchaseActivationRetry:
+                case ActivationOperation.RevalidateActivationRetry:
 
                     ActivationCode = activationCode;// Record request code
 
