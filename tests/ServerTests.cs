@@ -68,12 +68,14 @@ namespace WDActivation.Tests
         {
             RunWithServer(() =>
             {
+                List<bool> notices = new List<bool>();
                 ManualResetEventSlim notified = new ManualResetEventSlim();
-                Activation.ActivationInfo += (days, trialStarted, activated) => { Assert.False(activated); notified.Set(); };
+                Activation.ActivationInfo += (days, trialStarted, activated) => { notices.Add(activated); notified.Set(); };
 
                 Activation.RevalidateActivation();
 
                 Assert.True(notified.Wait(TimeSpan.FromSeconds(30)));
+                Assert.Equal(new[] { false }, notices);
                 Assert.True(DateTime.UtcNow - Activation.LastCheckTime < TimeSpan.FromMinutes(1));
             }, Installation.NewDataFile());
 
