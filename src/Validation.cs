@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Diagnostics.CodeAnalysis;
@@ -27,7 +28,7 @@ namespace WDActivation
         protected const string PublicKey = "<RSAKeyValue><Modulus>2LDoFgxM/OxfGyvgnAiFuu4xxYggYJ9I72NR8eUdcRDm4l/5BRfi5CRQVcXs7GLb0RU+b23Wxx+5sooU5QoutAy5NOWT7Lv4STo8Ky+sBnPqoA1aHyLyoqNevhqNBi+lJQcTtXzL+ouTVSF6Kbpju5tZGvNAN7Hud8IfMpZggxrStHtMkypq+k80QTrBsV7POGcSr0tCHfUK2APds2ZUHGx9XBLCx5593RahzQXb/FCrzN2jCldOMHi1YkhHFw9doi93us/kyHuII8vDeBSio++YZMj823lWN/rmTKf5tkND/ainwLO6L14X6YBljedRIv0cVILJyRMSCdOVXXAHQQ==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
 
         // This hash of type XmlSerializer serves as a caching mechanism (caching the type info).
-        private static readonly Dictionary<Type, XmlSerializer> _xmlSerializerCache = new Dictionary<Type, XmlSerializer>();
+        private static readonly ConcurrentDictionary<Type, XmlSerializer> _xmlSerializerCache = new ConcurrentDictionary<Type, XmlSerializer>();
 
         protected static readonly string ActivationServerURL = "https://activation.example/activation/index.aspx/";
 
