@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using WDActivation;
 using Xunit;
@@ -96,15 +97,18 @@ namespace WDActivation.Tests
             {
                 string dataFile = ConfigurationManager.AppSettings["ActivationDataFile"];
                 File.Delete(dataFile);
-                ManualResetEventSlim notified = new ManualResetEventSlim();
-                Activation.ActivationInfo += (days, trialStarted, activated) => notified.Set();
+                CountdownEvent notified = new CountdownEvent(2);
+                Activation.ActivationInfo += (days, trialStarted, activated) => notified.Signal();
 
                 Assert.False(Activation.FreeTrialStarted);
+
+                // While the status query runs
+                Assert.Equal(ActivationResultCode.ActivateInvalidCode, Activation.ActivateSoftware(ActivationOperation.ManualActivation, "ABCDE-FGHIJ-KLMNO", "user@example.com"));
                 Assert.True(notified.Wait(TimeSpan.FromSeconds(30)));
                 Assert.True(File.Exists(dataFile));
             }, null);
 
-            Assert.Equal(new[] { "QueryByInstallID" }, _operations);
+            Assert.Equal(new[] { "ManualActivation", "QueryByInstallID" }, _operations.OrderBy(operation => operation));
         }
 
         [Fact]
