@@ -11,7 +11,7 @@ namespace WDActivation
     // Delegate for event handler that's fired upon successful validation 
     public delegate void ActivationInfoHandler(int freeDays, bool trialStarted, bool isActivated);
 
-    public enum   ActivationOperation
+    public enum ActivationOperation
     {
         ManualActivation = 0,
         PurchaseActivation,
