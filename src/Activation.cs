@@ -700,9 +700,7 @@ namespace WDActivation
 
         private static string GenerateInstallationID(bool convert = true)
         {
-            string instID = string.Empty;
-
-            instID = Activation.MotherboardUUID;
+            string instID = Activation.MotherboardUUID;
             if (String.IsNullOrEmpty(instID))
             {
                 EventLogger.Singleton.LogInformation("Activation.GenerateInstallationID", "No motherboard UUID, getting NIC UUID");
@@ -737,33 +735,33 @@ namespace WDActivation
         /// <returns>the id unchanged if it is null or empty</returns>
         private static string ConvertID(string id, bool convert = true)
         {
-            string tombstonedID = string.Empty;
+            string convertedID = string.Empty;
             if (convert && !String.IsNullOrEmpty(id))
             {
                 foreach (char c in id.ToArray())
                 {
                     if (Char.IsLetterOrDigit(c))
                     {
-                        tombstonedID += c;
+                        convertedID += c;
                     }
                 }
             }
             else
             {
-                tombstonedID = id;
+                convertedID = id;
             }
 
-            if (!String.IsNullOrEmpty(tombstonedID))
+            if (!String.IsNullOrEmpty(convertedID))
             {
-                while (tombstonedID.Length < 32)
+                while (convertedID.Length < 32)
                 {
-                    tombstonedID += tombstonedID;
+                    convertedID += convertedID;
                 }
 
-                tombstonedID = tombstonedID.Substring(0, 32);
+                convertedID = convertedID.Substring(0, 32);
             }
 
-            return tombstonedID;
+            return convertedID;
         }
 
         /// <summary>
@@ -772,18 +770,14 @@ namespace WDActivation
         /// <param name="id"></param>
         private static string EncodeID(string id)
         {
-            string encodedID = id;
-
             SHA256Managed sha = new SHA256Managed();
 
-            byte[] infoInBytes = Encoding.UTF8.GetBytes(encodedID);
+            byte[] infoInBytes = Encoding.UTF8.GetBytes(id);
             byte[] hashedInfo = sha.ComputeHash(infoInBytes);
 
             sha.Clear();
 
-            encodedID = BitConverter.ToString(hashedInfo).Replace("-", "").ToLower();
-
-            return encodedID;
+            return BitConverter.ToString(hashedInfo).Replace("-", "").ToLower();
         }
 
         private static string GetInstallationID()
@@ -1384,7 +1378,7 @@ namespace WDActivation
             ActivationResultCode resultCode = ActivationResultCode.UnknownError;
 
             ErrorException err = new ErrorException(ex);
-            switch ((ErrorException.ErrorCode)err.Error)
+            switch (err.Error)
             {
                 case ErrorException.ErrorCode.ConnectionError:
                     resultCode = ActivationResultCode.ConnectionError;
