@@ -419,7 +419,7 @@ namespace WDActivation
                                 {
                                     XmlSerializer serializer = CreateXmlSerializer(typeof(Response));
                                     response = (Response)serializer.Deserialize(sReader);
-                                    result = ParseDefaultResponse((Response)response);
+                                    result = ParseDefaultResponse(response);
                                 }
                                 break;
                         }
@@ -449,8 +449,7 @@ namespace WDActivation
             int sum = 0;
             for (int i = 0; i < 15 - 1; i++)
             {
-                string t = activationCode.Substring(i, 1);
-                int ch = t[0];
+                int ch = activationCode[i];
                 if (ch < 'A' || ch > 'Z')
                 {
                     return -1;
@@ -460,7 +459,7 @@ namespace WDActivation
             }
 
             // check digit is valid
-            int chk = activationCode.Substring(15 - 1, 1)[0] - 'A';
+            int chk = activationCode[15 - 1] - 'A';
             if (chk != sum % 26)
             {
                 return -1;
@@ -535,7 +534,6 @@ namespace WDActivation
         {
             string paramString = string.Empty;
             string encryptedSerial;
-            string parsedSerial;
 
             switch (type)
             {
@@ -571,9 +569,9 @@ namespace WDActivation
 
                     ActivationCode = string.Empty;// Record request code
 
-                    parsedSerial = GetEncryptedSerialNo(serialNo);
+                    encryptedSerial = GetEncryptedSerialNo(serialNo);
 
-                    paramString = string.Format(ActivationParamInfo[type], 1, pid, modelNo, parsedSerial, firstName, lastName, emailAddress, locale, Activation.InstallationID, Activation.ComputerID);
+                    paramString = string.Format(ActivationParamInfo[type], 1, pid, modelNo, encryptedSerial, firstName, lastName, emailAddress, locale, Activation.InstallationID, Activation.ComputerID);
                     break;
 
                 case ActivationOperation.Deactivate:
@@ -595,7 +593,7 @@ namespace WDActivation
         [SuppressMessage("Microsoft.Design", "CA1062:Validate arguments of public methods", MessageId = "0", Justification = "Existing API signature.")]
         private static string GetEncryptedSerialNo(string serialNo)
         {
-            string temp = string.Empty;
+            string encryptedSerials = string.Empty;
 
             string[] serials = StringUtils.Tokenize(serialNo, new char[] { ',' });
             if (serials != null)
@@ -605,17 +603,17 @@ namespace WDActivation
                 {
                     encryptedSerial = Utilities.GenerateEncryptedSerial(serial, PublicKey);
 
-                    if (string.IsNullOrEmpty(temp))
+                    if (string.IsNullOrEmpty(encryptedSerials))
                     {
-                        temp = encryptedSerial;
+                        encryptedSerials = encryptedSerial;
                     }
                     else
                     {
-                        temp += ',' + encryptedSerial;
+                        encryptedSerials += ',' + encryptedSerial;
                     }
                 }
             }
-            return temp;
+            return encryptedSerials;
         }
     }
 }
