@@ -10,8 +10,7 @@ namespace WDActivation
             // Enum.Parse is case-sensitive and throws ArgumentNullException on null,
             // ArgumentException on empty or unknown names; numeric strings are accepted even when
             // no member has that value.
-            ActivationResultCode c = (ActivationResultCode)Enum.Parse(typeof(ActivationResultCode), code);
-            return c;
+            return (ActivationResultCode)Enum.Parse(typeof(ActivationResultCode), code);
         }
         #endregion
     }
