@@ -1378,7 +1378,7 @@ namespace WDActivation
             ActivationResultCode resultCode = ActivationResultCode.UnknownError;
 
             ErrorException err = new ErrorException(ex);
-            switch (err.Error)
+            switch ((ErrorException.ErrorCode)err.Error)
             {
                 case ErrorException.ErrorCode.ConnectionError:
                     resultCode = ActivationResultCode.ConnectionError;
